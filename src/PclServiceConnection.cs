@@ -2,12 +2,10 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Android.Util;
 using Com.Ingenico.Pclservice;
 using MelveDex.Domain;
 using MelveDex.Domain.ExternalAccessoryManagement;
 using MelveDex.Plugin.VelneMex.iSMP.Droid.BRReceiver;
-using static Com.Ingenico.Pclservice.IPclService;
 
 namespace MelveDex.Plugin.VelneMex.iSMP.Droid
 {
