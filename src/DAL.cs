@@ -59,7 +59,7 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid.Communcation
 
         public Task Init(ISettingsService settingsService)
         {
-            // Only reads the address: Init runs on the Bluetooth path too, where no port may be set.
+            // Reads only, without connecting: Init runs on the Bluetooth path too, where an unset port reads as 0.
             address = settingsService.GetValue(SettingType.TerminalIPAddress);
             port = Convert.ToInt32(settingsService.GetValue(SettingType.TerminalPort));
             return Task.CompletedTask;
