@@ -123,12 +123,21 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
 
         private void RegisterToConnectionEvent()
         {
+            // A receiver left by an earlier InitAsync that never reached Connected is released first.
+            if (csr != null)
+            {
+                appContext.UnregisterReceiver(csr);
+            }
             csr = new ConnectionStateReceiver(this);
             appContext.RegisterReceiver(csr, new IntentFilter("com.ingenico.pclservice.intent.action.STATE_CHANGED"));
         }
 
         private void BindToPclService()
         {
+            if (IsBoundToPclService)
+            {
+                appContext.UnbindService(pclServiceConnection);
+            }
             pclServiceConnection = new PclServiceConnection(this);
 
             // This runs on a thread-pool thread, and Looper.Prepare throws if that thread already
@@ -206,7 +215,11 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
                         pclServiceConnection = null;
                         IsBoundToPclService = false;
                     }
-                    Android.App.Application.Context.UnregisterReceiver(csr);
+                    if (csr != null)
+                    {
+                        Android.App.Application.Context.UnregisterReceiver(csr);
+                        csr = null;
+                    }
                 }
                 // Both paths end here. Listeners hear about it only if the status was not already
                 // Disconnected.

@@ -157,7 +157,10 @@ namespace Android.Content
         {
             lock (receivers)
             {
-                receivers.RemoveAll(r => r.Receiver == receiver);
+                if (receivers.RemoveAll(r => r.Receiver == receiver) == 0)
+                {
+                    throw new ArgumentException("Receiver not registered");
+                }
             }
         }
 

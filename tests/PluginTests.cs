@@ -119,11 +119,21 @@ public class PluginTests
     {
         PairCompanion(false);
         EAManagement eam = Create("Bluetooth");
+        List<ConnectionStatus> heard = Heard(eam);
 
+        await eam.InitAsync();
         await eam.InitAsync();
 
         Assert.Equal(ConnectionStatus.Disconnected, await eam.GetConnectionStatusAsync());
         await eam.TerminateAsync();
+        await eam.TerminateAsync();
+
+        // No receiver of the terminated instance hears another client's connection.
+        PairCompanion(true);
+        EAManagement other = Create("Bluetooth");
+        await other.InitAsync();
+        await other.TerminateAsync();
+        Assert.Equal(new[] { ConnectionStatus.Disconnected }, heard);
     }
 
     [Fact]
