@@ -146,7 +146,7 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
             {
                 Looper.Prepare();
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Log(LoggingLevel.ERROR, e.Message);
             }
@@ -253,7 +253,7 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
             {
                 this.connectionStatus = status;
                 OnConnectionStatusChanged(status);
-                Log(LoggingLevel.INFO, $"Connection status updated to:{status.ToString()}");
+                Log(LoggingLevel.INFO, $"Connection status updated to:{status}");
             }
         }
 

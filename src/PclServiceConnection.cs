@@ -140,12 +140,12 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
                 byte[] result = new byte[1];
                 // Connected only when the call succeeds and the status byte equals 0x10. Any other
                 // value, or no service yet, gives Disconnected.
-                if (pclService.ServerStatus(result) && (result[0] == (byte)0X10))
+                if (pclService.ServerStatus(result) && (result[0] == 0x10))
                 {
                     status = ConnectionStatus.Connected;
                 }
             }
-            eam.Log(LoggingLevel.TRACE, $"Companion is {status.ToString()}");
+            eam.Log(LoggingLevel.TRACE, $"Companion is {status}");
 
             return status;
         }
