@@ -249,16 +249,15 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
         /// </summary>
         internal void UpdateConnectionStatusAndNotifyIfChanged(ConnectionStatus status)
         {
-            if (this.connectionStatus != status)
+            if (connectionStatus != status)
             {
-                this.connectionStatus = status;
+                connectionStatus = status;
                 OnConnectionStatusChanged(status);
                 Log(LoggingLevel.INFO, $"Connection status updated to:{status}");
             }
         }
 
         public async Task<ConnectionStatus> GetConnectionStatusAsync()
-
         {
             Log(LoggingLevel.TRACE, "GetConnectionStatusAsync()");
             // Once Connected, the cached value is returned without probing. A drop must therefore
@@ -323,7 +322,6 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
             Log(LoggingLevel.TRACE, "EnteringForegroundAsync()");
 
             _ = Task.Run(async () =>
-
             {
                 // intent is set only by BindToPclService, so on TCP/IP no service is started and
                 // only the status check runs.

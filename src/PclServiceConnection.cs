@@ -30,9 +30,7 @@ namespace MelveDex.Plugin.VelneMex.iSMP.Droid
         {
             eam.Log(LoggingLevel.TRACE, "PclService callback - onServiceConnected");
             // An in-process local binder that hands over the service object itself.
-            PclService.LocalBinder lb = (PclService.LocalBinder)service;
-
-            pclService = lb.Service;
+            pclService = ((PclService.LocalBinder)service).Service;
 
             // A bridge failure is only logged, so status and barcode calls stay available.
             try
